@@ -114,9 +114,9 @@ namespace DaemonMaid
         /// </summary>
         private void message_loop()
         {
-            // One instance, message mode, current user only; the client in Main connects to the
+            // One instance, byte mode, current user only; the client in Main connects to the
             // same name.
-            var pipe = new NamedPipeServerStream("daemon-maid", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.CurrentUserOnly);
+            var pipe = new NamedPipeServerStream("daemon-maid", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
             while (!messages_cancel.IsCancellationRequested)
             {
                 try
@@ -177,7 +177,7 @@ namespace DaemonMaid
                     catch (Exception)
                     {
                     }
-                    pipe = new NamedPipeServerStream("daemon-maid", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.CurrentUserOnly);
+                    pipe = new NamedPipeServerStream("daemon-maid", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
                 }
             }
         }
