@@ -115,8 +115,9 @@ namespace DaemonMaid
         private void log_update(string new_line)
         {
             // Lines that arrive while the tab is hidden are still stored in the daemon's log, and
-            // visible_changed shows them later.
-            if (!this.Visible)
+            // visible_changed shows them later. Once Exit has closed the window, the disposed tab
+            // takes no more lines; Mono still calls it visible, and Invoke on it would throw.
+            if (!this.Visible || IsDisposed)
                 return;
 
             // Make sure the UI calls get made on the UI thread itself

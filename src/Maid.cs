@@ -12,6 +12,7 @@ using System.Linq;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Threading;
+using System.Threading.Tasks;
 using System.IO.Pipes;
 using System.Text;
 
@@ -203,8 +204,9 @@ namespace DaemonMaid
             // are being stopped.
             messages_cancel.Cancel();
             // Each stop is waited on in turn, so the program does not finish until every stop
-            // command or kill has completed.
-            daemons.ForEach(d => d.stop_safe().Wait());
+            // command or kill has completed. It runs on the thread pool, since its awaits would
+            // otherwise resume on this UI thread, which is blocked in Wait.
+            daemons.ForEach(d => Task.Run(d.stop_safe).Wait());
             messages_thread.Join();
         }
 

@@ -52,12 +52,15 @@ namespace DaemonMaid
             /// <summary>
             ///  Completes once the process has ended and its Exited handlers have run. WaitForExit
             ///  raises Exited itself unless another thread already is, inside a lock on the
-            ///  process; taking that lock waits for those handlers to finish.
+            ///  process; taking that lock waits for those handlers to finish. Mono's thread-pool
+            ///  watch may still be about to raise Exited, and would raise it again once Close has
+            ///  cleared the raised flag, so the watch is turned off before the task completes.
             /// </summary>
             public Task WaitForExitAsync() => Task.Run(() =>
             {
                 process.WaitForExit();
                 lock (process) { }
+                process.EnableRaisingEvents = false;
             });
         }
     }

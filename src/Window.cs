@@ -1,8 +1,9 @@
 /*
  * Builds the hidden main window and the tray icon that stands for the program while it runs. The
  * window holds one tab per daemon, and the tray menu holds Show, one submenu per daemon and Exit,
- * both filled from the Maid's daemon list. Closing the window only hides it. The ApplicationExit
- * event sets a flag, and once it is set a close is let through and the tray icon is removed.
+ * both filled from the Maid's daemon list. Closing the window only hides it. A close that
+ * Application.Exit asks for, or any close once the ApplicationExit event has set a flag, is let
+ * through and the tray icon is removed.
  */
 using System.Reflection;
 using System.Windows.Forms;
@@ -29,7 +30,7 @@ namespace DaemonMaid
         private ToolStripMenuItem exit_item;
         /// <summary>
         /// Set only by real_exit_detection from Application.ApplicationExit; while it is false,
-        /// closing turns every close into a hide.
+        /// closing turns every close but Application.Exit's into a hide.
         /// </summary>
         bool real_exit; // True if window closing is actually application exiting
 
@@ -151,7 +152,7 @@ namespace DaemonMaid
         /// </summary>
         private void closing(object sender, FormClosingEventArgs e)
         {
-            if (real_exit)
+            if (real_exit || e.CloseReason == CloseReason.ApplicationExitCall)
             {
                 // Hiding the icon keeps it from lingering in the notification area once the
                 // process is gone.
