@@ -43,6 +43,10 @@ namespace DaemonMaid
             // Must precede the Window construction, because the window builds its tabs and menu
             // from this list.
             load_config(); // Read any specified daemons from the registry
+            // Under Mono each daemon holds a pool thread while it waits for the process to exit,
+            // and the output reads keep another busy, so the pool must have room left for the
+            // pipe's accept.
+            ThreadPool.SetMinThreads(Environment.ProcessorCount + 2 * daemons.Count, Environment.ProcessorCount);
 
             window = new Window(this);
             Application.ApplicationExit += exit;
