@@ -288,7 +288,9 @@ namespace DaemonMaid
         private void add_log(object sender, DataReceivedEventArgs e)
         {
             // The line also goes to the list that the log property exposes, so a tab shown later
-            // can reload it.
+            // can reload it. The null that marks the end of the output is no line.
+            if (e.Data == null)
+                return;
             log_lines.Add(e.Data);
             LogUpdated?.Invoke(e.Data);
         }
@@ -297,9 +299,10 @@ namespace DaemonMaid
         {
             // Read before any assignment below, since those assignments change state.
             var stopping = state == State.Stopping;
-            // An exit code of 0 during a requested stop counts as Stopped; a nonzero code, or an
-            // exit that no stop requested, e.g. a crash while Started, gives Error.
-            if (start_process.ExitCode == 0 && stopping)
+            // During a requested stop, an exit code of 0 or the kill that stands in for a missing
+            // stop command counts as Stopped; a nonzero code after the stop command, or an exit
+            // that no stop requested, e.g. a crash while Started, gives Error.
+            if ((start_process.ExitCode == 0 || stop_exe == null && stop_args == null) && stopping)
             {
                 state = State.Stopped;
             }

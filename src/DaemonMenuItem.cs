@@ -1,9 +1,10 @@
 /*
  * Gives each daemon a tray submenu with a disabled entry showing its state, a start/stop entry and
- * a Restart entry. As with the tab, a state change only schedules a refresh on Application.Idle
- * rather than changing the menu on the thread that caused it.
+ * a Restart entry. As with the tab, a state change only schedules a refresh on the UI thread's
+ * Application.Idle rather than changing the menu on the thread that caused it.
  */
 using System;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace DaemonMaid
@@ -14,6 +15,7 @@ namespace DaemonMaid
         private ToolStripMenuItem state_item;
         private ToolStripMenuItem action_item;
         private ToolStripMenuItem restart_item;
+        private SynchronizationContext ui_context; // The UI thread's, whose Application.Idle its loop raises
 
         public DaemonMenuItem(Daemon daemon)
         {
@@ -32,6 +34,7 @@ namespace DaemonMaid
             // Submenu order: state, separator, start/stop, Restart.
             DropDownItems.AddRange(new ToolStripItem[] { state_item, new ToolStripSeparator(), action_item, restart_item });
 
+            ui_context = SynchronizationContext.Current;
             update_ui(null, null);
             this.daemon.StateChanged += trigger_update;
         }
@@ -41,9 +44,21 @@ namespace DaemonMaid
         /// </summary>
         private void trigger_update(Daemon.State old_state, Daemon.State new_state)
         {
-            Application.Idle -= update_ui;
-            // Removing before adding keeps at most one subscription of update_ui pending.
-            Application.Idle += update_ui;
+            // Application.Idle belongs to the thread that subscribes, so the subscription is posted
+            // to the UI thread. Once its loop has ended, as while exit stops the daemons, Post may
+            // throw, and there is nothing left to refresh.
+            try
+            {
+                ui_context.Post(_ =>
+                {
+                    Application.Idle -= update_ui;
+                    // Removing before adding keeps at most one subscription of update_ui pending.
+                    Application.Idle += update_ui;
+                }, null);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>

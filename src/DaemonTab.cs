@@ -1,11 +1,12 @@
 /*
  * Shows one daemon as a tab page with a start/stop button, a label with its state and a read-only
  * box with its captured output. State changes can arrive on non-UI threads, so they only schedule
- * a refresh on Application.Idle. New output lines are moved to the UI thread with Invoke. Output
+ * a refresh on the UI thread's Application.Idle. New output lines are moved to the UI thread with Invoke. Output
  * is appended live only while the tab is visible, and the full stored log is reloaded each time it
  * becomes visible.
  */
 using System;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace DaemonMaid
@@ -16,6 +17,7 @@ namespace DaemonMaid
         private Button action_button;
         private Label status_label;
         private TextBox log_box;
+        private SynchronizationContext ui_context; // The UI thread's, whose Application.Idle its loop raises
 
         public DaemonTab(Daemon daemon)
         {
@@ -70,6 +72,7 @@ namespace DaemonMaid
             control_panel.Controls.Add(status_label);
 
             // UI state event handling
+            ui_context = SynchronizationContext.Current;
             update_ui(null, null);
             this.daemon.StateChanged += trigger_update;
             this.daemon.LogUpdated += log_update;
@@ -81,10 +84,22 @@ namespace DaemonMaid
         /// </summary>
         private void trigger_update(Daemon.State old_state, Daemon.State new_state)
         {
-            Application.Idle -= update_ui;
-            // Removing before adding keeps at most one subscription of update_ui, however many
-            // state changes arrive before the next idle.
-            Application.Idle += update_ui;
+            // Application.Idle belongs to the thread that subscribes, so the subscription is posted
+            // to the UI thread. Once its loop has ended, as while exit stops the daemons, Post may
+            // throw, and there is nothing left to refresh.
+            try
+            {
+                ui_context.Post(_ =>
+                {
+                    Application.Idle -= update_ui;
+                    // Removing before adding keeps at most one subscription of update_ui, however many
+                    // state changes arrive before the next idle.
+                    Application.Idle += update_ui;
+                }, null);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>

@@ -84,7 +84,7 @@ namespace DaemonMaid
         private void load_config_key(RegistryKey key)
         {
             // Opened read-only; if the key is absent, this hive contributes no daemons.
-            var k = key.OpenSubKey(@"Software\daemon-maid");
+            using var k = key.OpenSubKey(@"Software\daemon-maid");
             if (k == null)
                 return;
 
@@ -97,7 +97,7 @@ namespace DaemonMaid
         /// </summary>
         private void load_daemon(RegistryKey subkey, string key_name)
         {
-            var key = subkey.OpenSubKey(key_name);
+            using var key = subkey.OpenSubKey(key_name);
 
             // StartExe is the only required value; a subkey without it is skipped, while the other
             // values may be null and are passed on as null.
@@ -252,8 +252,17 @@ namespace DaemonMaid
             if (messages.Count > 0)
             {
                 using var pipe = new NamedPipeClientStream(".", "daemon-maid", PipeDirection.InOut, PipeOptions.CurrentUserOnly);
-                // Connect waits for the running copy's pipe server to accept.
-                pipe.Connect();
+                // Connect waits up to five seconds for the running copy's pipe server to accept;
+                // with no running copy, nothing is sent and the exit code is 1.
+                try
+                {
+                    pipe.Connect(5000);
+                }
+                catch (TimeoutException)
+                {
+                    Environment.ExitCode = 1;
+                    return;
+                }
                 pipe.Write(Encoding.UTF8.GetBytes(string.Join(" ", messages)));
                 pipe.Close();
             }

@@ -172,8 +172,7 @@ static class Tests
             wait(() => beta.state == Daemon.State.Started && text(sub(beta, 0)) == "Started", "beta after start: " + beta.state);
             pid = pid_of("beta");
             on_ui(sub(beta, 2).PerformClick);
-            // Killed, so its exit code is not 0.
-            wait(() => beta.state == Daemon.State.Error && text(sub(beta, 0)) == "Error", "beta after kill: " + beta.state);
+            wait(() => beta.state == Daemon.State.Stopped && text(sub(beta, 0)) == "Stopped", "beta after kill: " + beta.state);
             check(!alive(pid), "beta still runs");
         });
 
@@ -224,7 +223,10 @@ static class Tests
         var p = Process.Start(new ProcessStartInfo("mono", exe + " " + string.Join(" ", args)) { UseShellExecute = false });
         if (args.Length == 0 || args[0] == "--auto")
             return p;
-        check(p.WaitForExit(10000), "the second instance hangs");
+        var ended = p.WaitForExit(10000);
+        if (!ended)
+            p.Kill();
+        check(ended, "the second instance hangs");
         return p;
     }
 
@@ -262,11 +264,12 @@ static class Tests
             check(alive(alpha) && alive(beta) && !main.HasExited, "something was stopped");
         });
 
-        test("daemon-stop stops every running daemon and ends the program", () =>
+        test("daemon-stop stops every running daemon and ends the program; a later command fails", () =>
         {
             run("daemon-stop");
             check(main.WaitForExit(20000), "the program still runs");
             check(!alive(alpha) && !alive(beta), "a daemon still runs");
+            check(run("start", "Alpha").ExitCode == 1, "a command with no running copy succeeded");
         });
         if (!main.HasExited)
             main.Kill();
