@@ -84,20 +84,20 @@ namespace DaemonMaid
         private void load_config_key(RegistryKey key)
         {
             // Opened read-only; if the key is absent, this hive contributes no daemons.
-            using var k = key.OpenSubKey(@"Software\daemon-maid");
-            if (k == null)
+            using var config_key = key.OpenSubKey(@"Software\daemon-maid");
+            if (config_key == null)
                 return;
 
-            foreach (var key_name in k.GetSubKeyNames())
-                load_daemon(k, key_name);
+            foreach (var key_name in config_key.GetSubKeyNames())
+                load_daemon(config_key, key_name);
         }
 
         /// <summary>
         ///  Adds a daemon to the list. Returns silently if the data isn't complete.
         /// </summary>
-        private void load_daemon(RegistryKey subkey, string key_name)
+        private void load_daemon(RegistryKey config_key, string key_name)
         {
-            using var key = subkey.OpenSubKey(key_name);
+            using var key = config_key.OpenSubKey(key_name);
 
             // StartExe is the only required value; a subkey without it is skipped, while the other
             // values may be null and are passed on as null.
