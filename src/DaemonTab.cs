@@ -161,7 +161,7 @@ namespace DaemonMaid
 
             // Replacing the whole text, instead of appending, avoids duplicating lines already
             // shown before the tab was hidden.
-            log_box.Text = string.Join("\r\n", daemon.log);
+            log_box.Text = string.Join("\r\n", log);
             // Moving the caret to the end and scrolling to it brings the newest lines into view.
             log_box.SelectionStart = log_box.TextLength;
             log_box.ScrollToCaret();

@@ -230,7 +230,7 @@ namespace DaemonMaid
             var messages = new Queue<string>(); // messages to send to the main instance if there is one
 
             // Check arguments
-            foreach (var arg in args.ToList())
+            foreach (var arg in args)
             {
                 // Every argument except --auto becomes part of the message, e.g. "--auto stop web"
                 // sends "stop web" and starts nothing locally.

@@ -5,7 +5,6 @@
  * Application.Exit asks for, or any close once the ApplicationExit event has set a flag, is let
  * through and the tray icon is removed.
  */
-using System.Reflection;
 using System.Windows.Forms;
 
 namespace DaemonMaid
