@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 namespace DaemonMaid
 {
     /// <summary>
-    ///  Allows control of a daemon process from the registry..
+    ///  Allows control of a daemon process from the registry.
     /// </summary>
     public class Daemon
     {

@@ -1,9 +1,9 @@
 /*
  * Shows one daemon as a tab page with a start/stop button, a label with its state and a read-only
  * box with its captured output. State changes can arrive on non-UI threads, so they only schedule
- * a refresh on the UI thread's Application.Idle. New output lines are moved to the UI thread with Invoke. Output
- * is appended live only while the tab is visible, and the full stored log is reloaded each time it
- * becomes visible.
+ * a refresh on the UI thread's Application.Idle. New output lines are moved to the UI thread with
+ * Invoke. Output is appended live only while the tab is visible, and the full stored log is
+ * reloaded each time it becomes visible.
  */
 using System;
 using System.Threading;

@@ -271,7 +271,7 @@ namespace DaemonMaid
                 // Start new main instance
                 var context = new Maid();
 
-                // Startup startup
+                // Start every daemon at the first idle moment
                 if (auto_mode)
                     Application.Idle += context.startup;
 
